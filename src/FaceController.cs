@@ -637,7 +637,7 @@ namespace GBFaces
             bool jumping = st.Contains("jump");
             bool climb = st.Contains("climb");
             bool swim = st.Contains("swim");
-            bool drive = st.Contains("drive");
+            bool drive = st.Contains("driv");
             bool run = st.Contains("run");
             bool inAir = fall || jumping;
             if (inAir) airTime += dt;
