@@ -37,6 +37,8 @@ public class FaceModTests
     float Smile(string who) => (Y(who, "LipU0") + Y(who, "LipU12")) / 2f - Y(who, "LipU6");
     float Frown(string who) => Y(who, "BrowR6") - Y(who, "BrowR0");
 
+    SkinnedMeshRenderer HeadMesh() => Game.Find(g.Objects["bob"].transform, "actor_head_skinnedMesh").GetComponent<SkinnedMeshRenderer>();
+
     float MaxOpen(string who, float seconds)
     {
         float m = 0f;
@@ -92,8 +94,7 @@ public class FaceModTests
 
         Do("key F6", "run 0.1");
         Assert.True(face.TransformDirection(Vector3.forward).z < -0.99f);
-        SkinnedMeshRenderer sr = Game.Find(g.Objects["bob"].transform, "actor_head_skinnedMesh").GetComponent<SkinnedMeshRenderer>();
-        Assert.True(Off(face, face.InverseTransformPoint(sr.bounds.center)) < 0.015f);
+        Assert.True(Off(face, face.InverseTransformPoint(HeadMesh().bounds.center)) < 0.015f);
 
         // In manual mode F6 turns the manual axis.
         Do("set Manual true", "run 0.1");
@@ -107,7 +108,7 @@ public class FaceModTests
     {
         Do("actor bob", "run 0.1");
         Transform face = g.Face("bob");
-        SkinnedMeshRenderer sr = Game.Find(g.Objects["bob"].transform, "actor_head_skinnedMesh").GetComponent<SkinnedMeshRenderer>();
+        SkinnedMeshRenderer sr = HeadMesh();
         Vector3 sphere = new Vector3(0f, 0.41f, 0.05f);
         Assert.True(Off(face, face.InverseTransformPoint(sr.bounds.center)) < 0.015f);
         Assert.True(Off(face, sphere) > 0.05f);

@@ -27,8 +27,12 @@ namespace MelonLoader
         {
             get
             {
-                MelonInfoAttribute info = GetType().Assembly.GetCustomAttribute<MelonInfoAttribute>();
-                return log ?? (log = new MelonLogger.Instance(info != null ? info.Name : GetType().Name));
+                if (log == null)
+                {
+                    MelonInfoAttribute info = GetType().Assembly.GetCustomAttribute<MelonInfoAttribute>();
+                    log = new MelonLogger.Instance(info != null ? info.Name : GetType().Name);
+                }
+                return log;
             }
         }
 

@@ -73,8 +73,8 @@ namespace UnityEngine
         {
             GameObject go = new GameObject(type.ToString());
             go.AddComponent<MeshRenderer>();
-            if (type == PrimitiveType.Sphere) go.AddComponent<SphereCollider>().radius = 0.5f;
-            else go.AddComponent<BoxCollider>().size = Vector3.one;
+            if (type == PrimitiveType.Sphere) go.AddComponent<SphereCollider>();
+            else go.AddComponent<BoxCollider>();
             return go;
         }
 
@@ -242,7 +242,8 @@ namespace UnityEngine
                 if (own == null || own != sharedMaterial)
                 {
                     Material m = sharedMaterial;
-                    own = sharedMaterial = new Material(m != null ? m.shader : null) { color = m != null ? m.color : new Color(1f, 1f, 1f) };
+                    own = sharedMaterial = new Material(m != null ? m.shader : null);
+                    if (m != null) own.color = m.color;
                 }
                 return own;
             }
