@@ -67,6 +67,7 @@ namespace GBFaces
         public float Laugh;
 
         GameObject root;
+        readonly List<Material> mats = new List<Material>();  // wlasne materialy czesci, niszczone z twarza
         Transform mouth, tongue, teeth;
         Renderer mouthR, tongueR, teethR;
 
@@ -195,6 +196,7 @@ namespace GBFaces
                 r.receiveShadows = false;
                 try { r.sortingOrder = order; } catch { }
                 Colorize(r, color);
+                mats.Add(r.sharedMaterial);
             }
             return go.transform;
         }
@@ -502,6 +504,7 @@ namespace GBFaces
         public void Destroy()
         {
             if (root != null) UnityEngine.Object.Destroy(root);
+            foreach (Material m in mats) UnityEngine.Object.Destroy(m);
         }
 
         bool IsTalking()

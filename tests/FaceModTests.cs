@@ -213,9 +213,14 @@ public class FaceModTests
     [Fact]
     public void RemovedCharactersAndANewSceneDropTheirFaces()
     {
-        Do("actor bob", "actor tom", "run 0.1", "remove bob", "run 0.1");
+        Do("actor bob", "actor tom", "run 0.1");
+        Material b = Part("bob", "Mouth").GetComponent<Renderer>().sharedMaterial;
+        Material t = Part("tom", "Mouth").GetComponent<Renderer>().sharedMaterial;
+        Do("remove bob", "run 0.1");
         Assert.Equal(1, Faces);
+        Assert.True(b == null && t != null);
         Do("scene");
         Assert.Equal(0, Faces);
+        Assert.True(t == null);
     }
 }
