@@ -11,11 +11,11 @@ namespace GBFaces
     {
         static bool dumped;
 
-        readonly Transform[] lipU = new Transform[13];            // gorna warga - odcinki
-        readonly Transform[] lipL = new Transform[13];            // dolna warga
-        readonly Renderer[] lipLR = new Renderer[13];
+        readonly Transform[] lipU = new Transform[LipSegments];   // gorna warga - odcinki
+        readonly Transform[] lipL = new Transform[LipSegments];   // dolna warga
+        readonly Renderer[] lipLR = new Renderer[LipSegments];
         const int LipSegments = 13;
-        readonly Transform[] browLT = new Transform[7], browRT = new Transform[7];
+        readonly Transform[] browLT = new Transform[BrowSegments], browRT = new Transform[BrowSegments];
         const int BrowSegments = 7;
         float headDiameter = 0.4f;
 
@@ -349,13 +349,13 @@ namespace GBFaces
             Vector3 normal = Vector3.Cross(lat, up).normalized;
 
             int bestFwd = 0; float bestFwdScore = -2f;
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < FaceMod.Axes.Length; i++)
             {
                 float s = Vector3.Dot(Head.TransformDirection(FaceMod.Axes[i]), normal);
                 if (s > bestFwdScore) { bestFwdScore = s; bestFwd = i; }
             }
             int bestUp = 0; float bestUpScore = -2f;
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < FaceMod.Axes.Length; i++)
             {
                 // Up is skipped if it lies on the same axis pair as the chosen forward, since that
                 // axis or its opposite cannot be up.
