@@ -164,16 +164,15 @@ namespace GBFaces
             mouth = Prim("Mouth", PrimitiveType.Sphere, cMouth, 0, out mouthR);
             tongue = Prim("Tongue", PrimitiveType.Sphere, cTongue, 1, out tongueR);
             teeth = Prim("Teeth", PrimitiveType.Cube, cTeeth, 2, out teethR);
-            Renderer tmp;
             for (int i = 0; i < LipSegments; i++)
             {
-                lipU[i] = Prim("LipU" + i, PrimitiveType.Sphere, cDark, 3, out tmp);
+                lipU[i] = Prim("LipU" + i, PrimitiveType.Sphere, cDark, 3, out _);
                 lipL[i] = Prim("LipL" + i, PrimitiveType.Sphere, cDark, 3, out lipLR[i]);
             }
             for (int i = 0; i < BrowSegments; i++)
             {
-                browLT[i] = Prim("BrowL" + i, PrimitiveType.Sphere, cDark, 3, out tmp);
-                browRT[i] = Prim("BrowR" + i, PrimitiveType.Sphere, cDark, 3, out tmp);
+                browLT[i] = Prim("BrowL" + i, PrimitiveType.Sphere, cDark, 3, out _);
+                browRT[i] = Prim("BrowR" + i, PrimitiveType.Sphere, cDark, 3, out _);
             }
         }
 
@@ -881,8 +880,7 @@ namespace GBFaces
             Transform st = sr.transform;
             Vector3 hp = st.position;
             Quaternion hr = st.rotation;
-            Transform ft = root.transform;
-            Vector3 boundsCenter = ft.InverseTransformPoint(sr.bounds.center);   // srodek bryly siatki w ukladzie twarzy
+            Vector3 boundsCenter = root.transform.InverseTransformPoint(sr.bounds.center);   // srodek bryly siatki w ukladzie twarzy
             List<Vector3> pts = null;
             float bestScore = 1e9f;
             string bestMode = "";
@@ -1081,7 +1079,7 @@ namespace GBFaces
             {
                 // nx runs from -1 to 1 across the 13 segments (i/12). The corner term rises at the
                 // ends and sinks in the middle, forming a smile or frown arc.
-                float nx = (float)i / 12f * 2f - 1f;
+                float nx = i / 12f * 2f - 1f;
                 float px = nx * halfW;
                 float py = baseY + corner * (nx * nx - 0.5f) + skew * 0.045f * nx;
                 if (wob > 0.01f) py += wob * 0.03f * (Mathf.PerlinNoise(time * 14f + i * 0.7f, seed) - 0.5f) * 2f;
