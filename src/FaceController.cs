@@ -1060,9 +1060,9 @@ namespace GBFaces
                 if (tongueOut > 0.05f)
                 {
                     // Jezyk wystawiony ponizej szczeliny ust
-                    float warga = 0.07f + 0.1f * tongueOut;
-                    tongue.localPosition = Pos(0f, gapBot - warga * 0.35f, 0.005f);
-                    tongue.localScale = new Vector3(halfW * 0.6f * S, warga * S, 0.03f);
+                    float tongueLen = 0.07f + 0.1f * tongueOut;
+                    tongue.localPosition = Pos(0f, gapBot - tongueLen * 0.35f, 0.005f);
+                    tongue.localScale = new Vector3(halfW * 0.6f * S, tongueLen * S, 0.03f);
                 }
                 else
                 {
